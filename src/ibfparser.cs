@@ -54,6 +54,7 @@ namespace bioshock_ini_unpacker
 					inFile.ReadBytes(2);
 					_fileSize = (int)inFile.ReadUInt32();
 					_fileContent = inFile.ReadBytes(_fileSize);
+					if(_fileContent.Length < _fileSize) throw new EndOfStreamException();
 					
 					list.Add(new IBFItem(_fileName, _fileSize, _fileContent));
 				}
