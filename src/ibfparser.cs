@@ -70,8 +70,11 @@ namespace bioshock_ini_unpacker
 			this.TargetFileName = TargetFileName;
 			BinaryReader inFile = new BinaryReader(File.OpenRead(TargetFileName));
 
-			Items = parse(inFile);
-			inFile.Close();
+			try {
+				Items = parse(inFile);
+			} finally {
+				inFile.Close();
+			}
 			
 			string baseDir = Path.GetFileNameWithoutExtension(TargetFileName);
 			Directory.CreateDirectory(baseDir);
@@ -104,16 +107,22 @@ namespace bioshock_ini_unpacker
 			
 			BinaryWriter outFile = new BinaryWriter(File.Create(targetFileName));
 			
-			foreach(IBFItem item in Items)
-			{
-				// Byte.Parse throws once a name reaches 255 characters, because the count plus one
-				// no longer fits in one byte.
-				outFile.Write(Byte.Parse((item.FileName.Length+1).ToString()));
-				outFile.Write(utf16.GetBytes(item.FileName));
-				outFile.Write((Byte)0x00);
-				outFile.Write((Byte)0x00);
-				outFile.Write((UInt32)item.FileSize);
-				outFile.Write(item.FileContent);
+			try {
+				foreach(IBFItem item in Items)
+				{
+					// Byte.Parse throws once a name reaches 255 characters, because the count plus one
+					// no longer fits in one byte; the half-written archive is then removed.
+					outFile.Write(Byte.Parse((item.FileName.Length+1).ToString()));
+					outFile.Write(utf16.GetBytes(item.FileName));
+					outFile.Write((Byte)0x00);
+					outFile.Write((Byte)0x00);
+					outFile.Write((UInt32)item.FileSize);
+					outFile.Write(item.FileContent);
+				}
+			} catch {
+				outFile.Close();
+				File.Delete(targetFileName);
+				throw;
 			}
 			outFile.Close();
 		}

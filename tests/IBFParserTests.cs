@@ -87,6 +87,17 @@ namespace bioshock_ini_unpacker.Tests
 			Assert.EndsWith("Entry name points outside the target folder: ..\\evil.ini", Run("unpack", "Evil.ibf").TrimEnd());
 			Assert.Equal("A=1", File.ReadAllText(Path.Combine("Evil", "ok.ini")));
 			Assert.False(File.Exists("evil.ini"));
+
+			// A zero name-length byte fails the unpack, and the archive is closed again after it.
+			File.WriteAllBytes("Zero.ibf", new byte[] { 0 });
+			Assert.NotEmpty(Run("unpack", "Zero.ibf"));
+			File.WriteAllBytes("Zero.ibf", new byte[0]);
+
+			// A name too long for the length byte fails the pack and leaves no archive behind.
+			Directory.CreateDirectory("Long");
+			File.WriteAllText(Path.Combine("Long", new string('x', 255)), "A=1");
+			Assert.NotEmpty(Run("pack", "Long"));
+			Assert.False(File.Exists("Long.IBF"));
 		}
 
 		[Fact]
