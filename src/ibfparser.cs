@@ -47,7 +47,7 @@ namespace bioshock_ini_unpacker
 				while(true)
 				{
 					// filename goes here.
-					_fnSize = Int32.Parse(inFile.ReadByte().ToString());
+					_fnSize = inFile.ReadByte();
 					// The length byte includes the terminator, so a byte of 5 gives 4 characters,
 					// or 8 bytes, of name.
 					_fileName = utf16.GetString(inFile.ReadBytes((_fnSize-1)*2));
